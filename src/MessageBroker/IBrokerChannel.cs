@@ -1,0 +1,7 @@
+namespace QuaraNo.Common.MessageBroker;
+
+public interface IBrokerChannel {
+	void Connect (IBrokerChannelSubscriber subscriber);
+	void Disconnect (IBrokerChannelSubscriber subscriber);
+	void UnsubscribeAll ();
+}

@@ -1,0 +1,31 @@
+using Microsoft.Extensions.Logging;
+using QuaraNo.Common.Exceptions;
+
+namespace QuaraNo.Common.Threading;
+
+public static class TaskRunner {
+	/// <summary>
+	/// Runs the action with a token cancelled by the caller's token or when the expiration passes,
+	/// and waits for it at most the expiration. An exception, or the expiration passing first, is
+	/// logged and handed to onError when one is given, else thrown.
+	/// </summary>
+	public static async Task RunWithExpirationAsync (CancellationToken cancellationToken, TimeSpan expiration, Action<CancellationToken> action, Action? onCompleted, Action<Exception>? onError, ILogger? logger) {
+		using var expirationSource = CancellationTokenSource.CreateLinkedTokenSource (cancellationToken);
+		var task = Task.Run (() => action (expirationSource.Token));
+		try {
+			if (await Task.WhenAny (task, Task.Delay (expiration)) != task) {
+				expirationSource.Cancel();
+				throw new ExpirationException ($"The action did not end within {expiration}");
+			}
+			await task;
+		} catch (Exception exception) {
+			logger?.LogError (exception, exception.Message);
+			if (onError == null) {
+				throw;
+			}
+			onError (exception);
+			return;
+		}
+		onCompleted?.Invoke();
+	}
+}
