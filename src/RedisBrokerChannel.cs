@@ -99,8 +99,7 @@ public class RedisBrokerChannel<T> : BrokerChannel<T> where T : class, new () {
 
 
 	public override void UnsubscribeAll() {
-		// Throws if Listen never ran, since the list is only created on the first Connect.
-		foreach (var channel in _channelSubscriber!) {
+		foreach (var channel in _channelSubscriber ?? []) {
 			channel?.Unsubscribe();
 		}
 		base.UnsubscribeAll();
