@@ -46,14 +46,11 @@ public class RedisLock<T, TK> : ILock<T, TK>, ILockByType<TK>, IDisposable where
 		_redlockFactory = RedLockFactory.Create (redlockPlexer);
 
 	}
-	/// <summary>
-	/// This constructor creates no lock factory, so LockedActionAsync fails on an instance built
-	/// this way.
-	/// </summary>
 	public RedisLock(IDatabase db, RedisMessageBrokerSettings settings, IHostApplicationLifetime applicationLifetime) {
 		_settings = settings;
 		_db = db;
 		_applicationLifetime = applicationLifetime;
+		_redlockFactory = RedLockFactory.Create (new List<RedLockMultiplexer> { new (db.Multiplexer) });
 	}
 	public virtual ILogger? Logger { get; set; }
 
