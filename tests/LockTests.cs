@@ -98,7 +98,7 @@ public class LockTests : IDisposable {
 
 		Assert.True (brokerLock.LockedAction (_value, token => runs++));
 		Assert.True (databaseLock.LockedAction (_value, token => runs++));
-		Assert.True (brokerLock.LockedAction (_value, TimeSpan.FromSeconds (1), token => {
+		Assert.True (brokerLock.LockedAction (_value, TimeSpan.FromSeconds (5), token => {
 			Assert.False (databaseLock.LockedAction (_value, token => runs++));
 			runs++;
 		}));

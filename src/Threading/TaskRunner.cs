@@ -11,7 +11,8 @@ public static class TaskRunner {
 	/// </summary>
 	public static async Task RunWithExpirationAsync (CancellationToken cancellationToken, TimeSpan expiration, Action<CancellationToken> action, Action? onCompleted, Action<Exception>? onError, ILogger? logger) {
 		using var expirationSource = CancellationTokenSource.CreateLinkedTokenSource (cancellationToken);
-		var task = Task.Run (() => action (expirationSource.Token));
+		// A thread of its own, so a busy thread pool does not eat the expiration before the action starts.
+		var task = Task.Factory.StartNew (() => action (expirationSource.Token), CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
 		try {
 			if (await Task.WhenAny (task, Task.Delay (expiration)) != task) {
 				expirationSource.Cancel();
