@@ -130,14 +130,15 @@ public class RedisLock<T, TK> : ILock<T, TK>, ILockByType<TK>, IDisposable where
 			if (retry.TotalMilliseconds <= 0) {
 				break;
 			}
+			var attemptStart = DateTime.Now;
 			var result = await LockedActionAsync(lockValue, expiration, action, onError, cancellationToken);
 			if (result) {
 				return true;
 			}
 			// Random pause of 0.1 to 5 ms between attempts spreads out competing clients; the
-			// pause is deducted from the retry budget.
+			// attempt's own time and the pause are deducted from the retry budget.
 			var passed = TimeSpan.FromMilliseconds (RandomDouble (0.1f, 5)); 
-			retry = retry.Subtract (passed);
+			retry = retry.Subtract (passed + (DateTime.Now - attemptStart));
 			if (applicationCancellation.IsCancellationRequested) {
 				break;
 			}

@@ -81,7 +81,7 @@ public class LockTests : IDisposable {
 		await holding;
 
 		holding = Hold (TimeSpan.FromSeconds (3));
-		Assert.False (_lock.WaitForLock (_value, TimeSpan.FromMilliseconds (1), TimeSpan.FromSeconds (1), token => runs++));
+		Assert.False (_lock.WaitForLock (_value, TimeSpan.FromMilliseconds (500), TimeSpan.FromSeconds (1), token => runs++));
 		await holding;
 
 		_lifetime.StopApplication();
