@@ -21,6 +21,7 @@ public class RedisLock<T, TK> : ILock<T, TK>, ILockByType<TK>, IDisposable where
 	protected readonly IDatabase _db;
 	protected readonly IHostApplicationLifetime _applicationLifetime;
 	protected readonly RedLockFactory _redlockFactory;
+	protected readonly ConnectionMultiplexer? _connection;
 	public virtual TimeSpan DefaultExpireTimeout { get; set; } = TimeSpan.FromMilliseconds(10_000);
 	private readonly ConcurrentDictionary<Type, string> _messageTypeKeys = new ();
 	/// <summary>
@@ -40,6 +41,7 @@ public class RedisLock<T, TK> : ILock<T, TK>, ILockByType<TK>, IDisposable where
 			Ssl = settings.SSL.GetValueOrDefault()
 		};
 		var redis = ConnectionMultiplexer.Connect (configuration);  //connect to Redis
+		_connection = redis;
 		var redlockPlexer = new List<RedLockMultiplexer> {
 			redis
 		};
@@ -191,7 +193,7 @@ public class RedisLock<T, TK> : ILock<T, TK>, ILockByType<TK>, IDisposable where
 		if (min < 0 || max < 0) {
 			throw new ArgumentException("Min and max are not allowed to be negative");
 		}
-		var rnd = RandomNumberGenerator.Create();
+		using var rnd = RandomNumberGenerator.Create();
 		var bytes = new byte[8];
 		// The bytes become an arbitrary double; modulo on its absolute value maps it into [min,
 		// max), and NaN falls back to min.
@@ -208,5 +210,6 @@ public class RedisLock<T, TK> : ILock<T, TK>, ILockByType<TK>, IDisposable where
 
 	public void Dispose () {
 		_redlockFactory?.Dispose();
+		_connection?.Dispose();
 	}
 }
