@@ -11,16 +11,14 @@ public static class TaskRunner {
 	/// </summary>
 	public static async Task RunWithExpirationAsync (CancellationToken cancellationToken, TimeSpan expiration, Action<CancellationToken> action, Action? onCompleted, Action<Exception>? onError, ILogger? logger) {
 		using var expirationSource = CancellationTokenSource.CreateLinkedTokenSource (cancellationToken);
-		using var delaySource = new CancellationTokenSource();
 		// A thread of its own, so a busy thread pool does not eat the expiration before the action starts.
 		var task = Task.Factory.StartNew (() => action (expirationSource.Token), CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
 		try {
-			if (await Task.WhenAny (task, Task.Delay (expiration, delaySource.Token)) != task) {
+			await task.WaitAsync (expiration).ConfigureAwait (ConfigureAwaitOptions.SuppressThrowing);
+			if (!task.IsCompleted) {
 				expirationSource.Cancel();
 				throw new ExpirationException ($"The action did not end within {expiration}");
 			}
-			// Stops the expiration's timer once the action has ended in time.
-			delaySource.Cancel();
 			await task;
 		} catch (Exception exception) {
 			logger?.LogError (exception, exception.Message);
