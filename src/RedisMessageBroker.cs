@@ -91,14 +91,13 @@ public class RedisMessageBroker : MessageBrokerBase, IMessageBroker, IDisposable
 	protected virtual IBrokerChannel GetOrCreateChannel<T> ()  where T: class, new() {
 
 		// One channel per message type, shared by all subscribers of that type.
-		var result = Channels.GetOrAdd(typeof(T), (channelType) => {
+		return Channels.GetOrAdd(typeof(T), (channelType) => {
 			return new RedisBrokerChannel<T>() {
 				Broker = this,
 				ChannelName = GetMessageType<T>(),
 				ChannelType = typeof (T)
 			};
 		});
-		return result;
 
 	}
 	protected virtual IBrokerChannel GetOrCreateChannel<T> (string channelName) where T : class, new() {
@@ -107,14 +106,13 @@ public class RedisMessageBroker : MessageBrokerBase, IMessageBroker, IDisposable
 
 		}
 
-		var result = ChannelsByName.GetOrAdd(channelName, (cn) => {
+		return ChannelsByName.GetOrAdd(channelName, (cn) => {
 			return new RedisBrokerChannel<T>() {
 				Broker = this,
 				ChannelName = channelName,
 				ChannelType = typeof (T)
 			};
 		});
-		return result;
 	}
 
 
@@ -149,8 +147,8 @@ public class RedisMessageBroker : MessageBrokerBase, IMessageBroker, IDisposable
 
 	public virtual void DeleteRegister (string? channelName) {
 		var existing = ExistingChannels(channelName);
-		foreach (var channel in existing!) {
-			var deleted = _db.KeyDelete (channel);
+		foreach (var channel in existing) {
+			_db.KeyDelete (channel);
 		}
 	}
 
@@ -175,7 +173,7 @@ public class RedisMessageBroker : MessageBrokerBase, IMessageBroker, IDisposable
 		if (String.IsNullOrEmpty (channelName)) {
 			throw new ArgumentNullException (nameof (channelName));
 		}
-		return PushToChannel<object> (channelName, (dynamic?)message, null);
+		return PushToChannel<object> (channelName, message, null);
 	}
 
 
