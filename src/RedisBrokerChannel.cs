@@ -52,9 +52,9 @@ public class RedisBrokerChannel<T> : BrokerChannel<T> where T : class, new () {
 	}
 	protected virtual async Task<List<ChannelMessageQueue>> SubscribeAsync () {
 		var db = Broker.Database;
-		var channelMD = new RedisChannel (ChannelName, RedisChannel.PatternMode.Auto);
+		var channelMessage = new RedisChannel (ChannelName, RedisChannel.PatternMode.Auto);
 		var sub = db.Multiplexer.GetSubscriber();
-		var channel = sub.Subscribe (channelMD);
+		var channel = sub.Subscribe (channelMessage);
 		channel.OnMessage (message => {
 			PushMessageToSubscriber ((string)message.Message!);
 		});
@@ -68,11 +68,10 @@ public class RedisBrokerChannel<T> : BrokerChannel<T> where T : class, new () {
 			onMessage (db, ev);
 		});
 
-		List<ChannelMessageQueue> list = [
+		return [
 			channel, 
 			eventChannel
 		];
-		return list;
 	}
 
 	protected virtual void onMessage (IDatabase db, ChannelMessage ev) {
@@ -83,8 +82,8 @@ public class RedisBrokerChannel<T> : BrokerChannel<T> where T : class, new () {
 		var key = ev.Channel.ToString();
 		// Keeps the text after the first colon, so "__keyspace@0__:orders" yields the key
 		// "orders"; with no colon the whole string is used.
-		var s = Math.Max (0, key.IndexOf (":", StringComparison.Ordinal) + 1);
-		PushMessageToSubscriber ((string)db.StringGet (key.Substring (s))!);
+		var keyStart = Math.Max (0, key.IndexOf (":", StringComparison.Ordinal) + 1);
+		PushMessageToSubscriber ((string)db.StringGet (key.Substring (keyStart))!);
 	}
 	
 	protected virtual void PushMessageToSubscriber (string message) {
