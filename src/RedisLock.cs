@@ -40,12 +40,10 @@ public class RedisLock<T, TK> : ILock<T, TK>, ILockByType<TK>, IDisposable where
 			ConnectTimeout = settings.ConnectTimeout.GetValueOrDefault(5_000),
 			Ssl = settings.SSL.GetValueOrDefault()
 		};
-		var redis = ConnectionMultiplexer.Connect (configuration);  //connect to Redis
-		_connection = redis;
-		var redlockPlexer = new List<RedLockMultiplexer> {
-			redis
-		};
-		_redlockFactory = RedLockFactory.Create (redlockPlexer);
+		_connection = ConnectionMultiplexer.Connect (configuration);  //connect to Redis
+		_redlockFactory = RedLockFactory.Create (new List<RedLockMultiplexer> {
+			_connection
+		});
 
 	}
 	public RedisLock(IDatabase db, RedisMessageBrokerSettings settings, IHostApplicationLifetime applicationLifetime) {
@@ -67,8 +65,7 @@ public class RedisLock<T, TK> : ILock<T, TK>, ILockByType<TK>, IDisposable where
 		// "A_B_lock_42".
 		var messageNameType = _messageTypeKeys.GetOrAdd(lockType, (t) => {
 			var normalLockType = lockType.NormalizeFieldType();
-			var lockName = normalLockType.FullName!.Replace(".", "_");
-			return lockName;
+			return normalLockType.FullName!.Replace(".", "_");
 		});
 		return messageNameType + "_lock_" + lockValue.ToString()!.LettersDigitsOnly('_');
 
@@ -156,11 +153,8 @@ public class RedisLock<T, TK> : ILock<T, TK>, ILockByType<TK>, IDisposable where
 		}
 		var messageType = GetMessageType(typeof(T), lockValue);
 
-		var clientId = ClientID ();
-
-		var lockExpiration = expiration;
 		// The lock is released when the method returns, including when the action throws.
-		await using var redLock = await _redlockFactory.CreateLockAsync(messageType, lockExpiration);
+		await using var redLock = await _redlockFactory.CreateLockAsync(messageType, expiration);
 		if (redLock.IsAcquired) {
 
 
