@@ -15,6 +15,6 @@ public class RedisMessageBrokerLock<T, TK> : RedisLock<T, TK> where TK : struct 
 	
 	private readonly RedisMessageBroker _broker;
 
-	public RedisMessageBrokerLock(RedisMessageBroker broker) :base((broker.ApplicationLifetime), broker.Settings){ }
+	public RedisMessageBrokerLock(RedisMessageBroker broker) :base(broker.ApplicationLifetime, broker.Settings){ }
 
 }
