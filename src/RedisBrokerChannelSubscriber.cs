@@ -15,8 +15,8 @@ public class RedisBrokerChannelSubscriber<T> : BrokerChannelSubscriber<T> where 
 
 	public override void Disconnect () {
 		if (_queue != null) {
-			var channelV = new RedisChannel (_queue, RedisChannel.PatternMode.Literal);
-			_subscriber?.Unsubscribe (channelV);
+			var redisChannel = new RedisChannel (_queue, RedisChannel.PatternMode.Literal);
+			_subscriber?.Unsubscribe (redisChannel);
 		}
 		Channel?.Disconnect (this);
 	}
